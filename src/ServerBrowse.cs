@@ -444,7 +444,7 @@ namespace ServerBrowse
 			string regInstallPath = null;
 			string regInstallExePath = null;
 			// Get game install directory for starting up server using Registry conventions for NT,98,ME,2000,XP
-			RegistryKey XPRegKeyLM = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Id\\Quake III Arena");
+			RegistryKey XPRegKeyLM = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Id\\Quake III Arena");
 			if( XPRegKeyLM != null)
 			{
 				regInstallPath = (string)XPRegKeyLM.GetValue("INSTALLPATH");

@@ -112,10 +112,23 @@ public class ServerBrowseTests
 		Button Exit = (Button)Field(Form, "ExitButton");
 		System.Windows.Forms.Timer Clicker = new System.Windows.Forms.Timer();
 		Clicker.Interval = 300;
-		Clicker.Tick += delegate { Clicker.Stop(); Exit.PerformClick(); };
+		// The first tick clicks Exit; a second one comes only if Exit left the form running
+		int Ticks = 0;
+		Clicker.Tick += delegate
+		{
+			if (++Ticks == 1)
+			{
+				Exit.PerformClick();
+			}
+			else
+			{
+				Form.Close();
+			}
+		};
 		Clicker.Start();
 		Application.Run(Form);
-		Assert.True(Form.IsDisposed);
+		Clicker.Stop();
+		Assert.Equal(1, Ticks);
 	}
 
 	[Fact]

@@ -39,7 +39,7 @@ namespace ServerBrowse
 		public static bool RefreshOperationInProgress = false;
 		public static bool ContinueEnum = false;
 		public static bool DisplayRefreshInProgress = false;
-		public static ArrayList ServerResponse = new ArrayList();
+		public static ArrayList ServerResponse = ArrayList.Synchronized(new ArrayList());
 		public static ArrayList MasterServerResponse = new ArrayList();
 		public static ArrayList ServerEnumThreads = new ArrayList();
 		public static UdpClient MasterQueryThreadConnectionObject = new UdpClient();
@@ -276,10 +276,12 @@ namespace ServerBrowse
 
 				// Call the Server Enumeration Handler
 				Thread z = new Thread(new ThreadStart(RefreshServerList));
+				z.IsBackground = true;
 				z.Start();
 
 				// Call the Display Handler
 				Thread t = new Thread(new ThreadStart(DisplayThreadFunction));
+				t.IsBackground = true;
 				t.Start();
 			}
 			else
@@ -574,7 +576,7 @@ namespace ServerBrowse
 					// RefreshServerList starts new threads only while it is below
 					// ServerEnumMaxThreads, so a missed decrement would hold a slot for the rest
 					// of the run.
-					ServerEnumThreadsRunning++;
+					Interlocked.Increment(ref ServerEnumThreadsRunning);
 					ServerEnumThreadStartTimes[ThreadID] = DateTime.UtcNow;
 					
 					// Each thread binds its own local port, 28000 plus its index in the master
@@ -598,9 +600,9 @@ namespace ServerBrowse
 					DateTime PingTimer = DateTime.UtcNow;
 					InfoClient.Send(InfoQuery, InfoQuery.Length, ServerServerSEnum);
 					byte[] InfoResponse = InfoClient.Receive(ref ServerClientSEnum);
-					// TimeSpan.ToString gives "hh:mm:ss.fffffff", as in "00:00:00.0781250". The
-					// time covers both the send and the blocking receive.
-					string ServerPing = (DateTime.UtcNow - PingTimer).ToString();	
+					// The format gives "hh:mm:ss.fffffff", as in "00:00:00.0781250", even for a time of
+					// whole seconds. The time covers both the send and the blocking receive.
+					string ServerPing = (DateTime.UtcNow - PingTimer).ToString(@"hh\:mm\:ss\.fffffff");	
 				
 					ServerDetails NewServerResponse = new ServerDetails();
 
@@ -609,7 +611,7 @@ namespace ServerBrowse
 					// here.
 					if ( ThreadToldToDie[ThreadID] )
 					{				
-						ServerEnumThreadsRunning--;
+						Interlocked.Decrement(ref ServerEnumThreadsRunning);
 						try
 						{
 							InfoClient.Close();
@@ -626,7 +628,7 @@ namespace ServerBrowse
 					}
 					if (ConvertedCharArraytoString != "ÿÿÿÿinfoResponse\n")
 					{
-						ServerEnumThreadsRunning--;
+						Interlocked.Decrement(ref ServerEnumThreadsRunning);
 						try
 						{
 							InfoClient.Close();
@@ -639,12 +641,13 @@ namespace ServerBrowse
 					ASCIIEncoding encodingtoascii = new ASCIIEncoding();
 					// ASCIIEncoding turns bytes above 127 into '?', so the 'ÿ' header check above
 					// is done on the raw bytes through Convert.ToChar rather than on this string.
-					string ConvertedToString = encodingtoascii.GetString(InfoResponse);
+					string ConvertedToString = encodingtoascii.GetString(InfoResponse) + @"\";
 
 					// Each value starts right after its "\key\" marker and ends at the next
 					// backslash, so every offset added equals the marker's length: 6 for "\game\",
 					// 12 for "\punkbuster\", 15 for "\sv_maxclients\". For "\mapname\arena1\" the
-					// map value is "arena1". A key that is missing leaves its field null, and the
+					// map value is "arena1". The last value has no backslash after it, so one is
+					// appended to the reply. A key that is missing leaves its field null, and the
 					// display shows a placeholder for it.
 					int ServerGameStart = ConvertedToString.IndexOf(@"\game\");
 					int ServerGameEnd = ConvertedToString.IndexOf(@"\", ServerGameStart + 6);
@@ -713,7 +716,7 @@ namespace ServerBrowse
 					NewServerResponse.Port = LocalServerItem.Port;
 					ServerResponse.Add(NewServerResponse);
 					
-					ServerEnumThreadsRunning--;
+					Interlocked.Decrement(ref ServerEnumThreadsRunning);
 					try
 					{
 						InfoClient.Close();
@@ -723,23 +726,27 @@ namespace ServerBrowse
 				} // End of try case
 				catch (System.Net.Sockets.SocketException) // Catches timeout-related errors
 				{
-					ServerEnumThreadsRunning--;
-					ServerEnumConnectionObjects[ThreadID].Close();
+					Interlocked.Decrement(ref ServerEnumThreadsRunning);
+					if (ServerEnumConnectionObjects[ThreadID] != null)
+						ServerEnumConnectionObjects[ThreadID].Close();
 				}// End of catch case
 				catch (System.FormatException)
 				{
-					ServerEnumThreadsRunning--;
-					ServerEnumConnectionObjects[ThreadID].Close();
+					Interlocked.Decrement(ref ServerEnumThreadsRunning);
+					if (ServerEnumConnectionObjects[ThreadID] != null)
+						ServerEnumConnectionObjects[ThreadID].Close();
 				}// End of catch case
 				catch (System.ObjectDisposedException)
 				{
-					ServerEnumThreadsRunning--;
-					ServerEnumConnectionObjects[ThreadID].Close();
+					Interlocked.Decrement(ref ServerEnumThreadsRunning);
+					if (ServerEnumConnectionObjects[ThreadID] != null)
+						ServerEnumConnectionObjects[ThreadID].Close();
 				}// End of catch case
 				catch (System.NullReferenceException)
 				{
-					ServerEnumThreadsRunning--;
-					ServerEnumConnectionObjects[ThreadID].Close();
+					Interlocked.Decrement(ref ServerEnumThreadsRunning);
+					if (ServerEnumConnectionObjects[ThreadID] != null)
+						ServerEnumConnectionObjects[ThreadID].Close();
 				}// End of catch case
 
 			} // End of ServerEnumThreadMethod
@@ -756,6 +763,19 @@ namespace ServerBrowse
 			// master, and between starting server threads.
 			ContinueEnum = false;
 		} // End of Stop_Click
+
+		// A control may be used only from the thread that made it, so the refresh and display
+		// threads hand their work on the controls to the form's thread here. Once the form is
+		// closed, as when Exit is clicked during a refresh, there is nothing left to show and the
+		// work is dropped.
+		private void RunOnFormThread(MethodInvoker Work)
+		{
+			try
+			{
+				this.Invoke(Work);
+			}
+			catch (System.InvalidOperationException){} // Just dance
+		} // End of RunOnFormThread
 		
 		public void RefreshServerList()
 		{			
@@ -763,22 +783,26 @@ namespace ServerBrowse
 			ContinueEnum = true;
 
 			// Update Label
-			StatusLabel.Text = "Retrieving server list from master...";
-			StatusLabel.Refresh();
+			RunOnFormThread(delegate
+			{
+				StatusLabel.Text = "Retrieving server list from master...";
+				StatusLabel.Refresh();
+			});
 				
 			// Resets important variables
 			ServerResponse.Clear();
 			MasterServerResponse.Clear();
 			MasterQueryThreadConnectionObject = null;
 			ServerEnumThreads.Clear();
-			ServerEnumConnectionObjects.Initialize();
-			ServerEnumThreadStartTimes.Initialize();
-			ThreadToldToDie.Initialize();
+			Array.Clear(ServerEnumConnectionObjects, 0, ServerEnumConnectionObjects.Length);
+			Array.Clear(ServerEnumThreadStartTimes, 0, ServerEnumThreadStartTimes.Length);
+			Array.Clear(ThreadToldToDie, 0, ThreadToldToDie.Length);
 			ServerEnumThreadsRunning = 0;
 			MasterServerQuerySuccess = false;
 
 			// Query the Master Server
 			Thread x = new Thread(new ThreadStart(MasterServerQuery));
+			x.IsBackground = true;
 			x.Start();
 
 			// Wait until the Master Server comes back to us, or until
@@ -802,8 +826,11 @@ namespace ServerBrowse
 					{
 						MasterQueryThreadConnectionObject.Close();
 					}
-					StatusLabel.Text = "Ready";
-					StatusLabel.Refresh();
+					RunOnFormThread(delegate
+					{
+						StatusLabel.Text = "Ready";
+						StatusLabel.Refresh();
+					});
 					RefreshOperationInProgress = false;
 					return;
 				}
@@ -817,9 +844,12 @@ namespace ServerBrowse
 				{
 					MasterQueryThreadConnectionObject.Close();
 				}
-				MessageBox.Show("Master Server Query Failed!", "ServerBrowse", MessageBoxButtons.OK, MessageBoxIcon.Error);
-				StatusLabel.Text = "Ready";
-				StatusLabel.Refresh();
+				RunOnFormThread(delegate
+				{
+					MessageBox.Show("Master Server Query Failed!", "ServerBrowse", MessageBoxButtons.OK, MessageBoxIcon.Error);
+					StatusLabel.Text = "Ready";
+					StatusLabel.Refresh();
+				});
 				RefreshOperationInProgress = false;
 				return;
 			}
@@ -828,8 +858,11 @@ namespace ServerBrowse
 			if (ContinueEnum)
 			{
 				// Update Label
-				StatusLabel.Text = "Retrieving individual server details...";
-				StatusLabel.Refresh();
+				RunOnFormThread(delegate
+				{
+					StatusLabel.Text = "Retrieving individual server details...";
+					StatusLabel.Refresh();
+				});
 			}
 
 			// Begin the ServerEnum process (New Thread per-Server, up to ServEnumMaxThreads)
@@ -852,6 +885,7 @@ namespace ServerBrowse
 					ThreadToldToDie[Counter] = false;
 					
 					Thread a = new Thread(new ThreadStart(ServerEnumMaster.ServerEnumThreadMethod));
+					a.IsBackground = true;
 					a.Start();
 					ServerEnumThreads.Add(a);
 					Counter++;
@@ -889,8 +923,11 @@ namespace ServerBrowse
 						
 			if (!ContinueEnum)
 			{
-				StatusLabel.Text = "Terminating Server Enumeration...";
-				StatusLabel.Refresh();
+				RunOnFormThread(delegate
+				{
+					StatusLabel.Text = "Terminating Server Enumeration...";
+					StatusLabel.Refresh();
+				});
 			}
 
 			// Runs even after Stop, so RefreshOperationInProgress is cleared only once no recorded
@@ -923,8 +960,11 @@ namespace ServerBrowse
 			while( LastThreadIsAlive );
 
 			// Tells the Display Thread that we've ended the operation
-			StatusLabel.Text = "Ready";
-			StatusLabel.Refresh();
+			RunOnFormThread(delegate
+			{
+				StatusLabel.Text = "Ready";
+				StatusLabel.Refresh();
+			});
 			// Clearing this flag ends the display thread's loop and lets the Refresh button start
 			// a new run.
 			RefreshOperationInProgress = false;
@@ -932,11 +972,14 @@ namespace ServerBrowse
 
 		private void DisplayThreadFunction()
 		{
-			MainDisplay.Items.Clear();
-			foreach (ColumnHeader ch in this.MainDisplay.Columns)
+			RunOnFormThread(delegate
 			{
-				ch.Width = -2;				
-			}
+				MainDisplay.Items.Clear();
+				foreach (ColumnHeader ch in this.MainDisplay.Columns)
+				{
+					ch.Width = -2;				
+				}
+			});
 			int ServerCounter = 0;
 			while( RefreshOperationInProgress )
 			{
@@ -944,176 +987,179 @@ namespace ServerBrowse
 				// what's going on
 				Thread.Sleep(DisplayUpdateInterval);
 
-				// Indicate we're refreshing the display so multithread faults can be avoided
-				DisplayRefreshInProgress = true;
-
-				MainDisplay.BeginUpdate();
-
-				// See which server entries we already processed *FOR SPEED INCREASE*
-				for ( int x = ServerCounter; x < ServerResponse.Count; x++)
+				RunOnFormThread(delegate
 				{
-					// Increase the counter by one so we know when to stop
-					ServerCounter++;
+					// Indicate we're refreshing the display so multithread faults can be avoided
+					DisplayRefreshInProgress = true;
 
-					// Make sure we don't null reference error out
-					if (ServerResponse[x] != null)
+					MainDisplay.BeginUpdate();
+
+					// See which server entries we already processed *FOR SPEED INCREASE*
+					for ( int x = ServerCounter; x < ServerResponse.Count; x++)
 					{
-						// Facilitates the reading of the ServerResponse Array List Safely
-						ServerDetails GUIFiller = (ServerDetails)ServerResponse[x];
-				
-						// Assign the current Indexed Item to the Server ListView
-						if ( GUIFiller != null && GUIFiller.HostName != null)
+						// Increase the counter by one so we know when to stop
+						ServerCounter++;
+
+						// Make sure we don't null reference error out
+						if (ServerResponse[x] != null)
 						{
-							// Filter out color code characters
-							string TrimBuffer = GUIFiller.HostName;
-							// Trimming happens before the colour codes are removed, so spaces
-							// uncovered by the removal remain. "^1Red^7Server" becomes
-							// "RedServer".
-							TrimBuffer = TrimBuffer.Trim();
-							TrimBuffer = TrimBuffer.Replace("^1", "");
-							TrimBuffer = TrimBuffer.Replace("^2", "");
-							TrimBuffer = TrimBuffer.Replace("^3", "");
-							TrimBuffer = TrimBuffer.Replace("^4", "");
-							TrimBuffer = TrimBuffer.Replace("^5", "");
-							TrimBuffer = TrimBuffer.Replace("^6", "");
-							TrimBuffer = TrimBuffer.Replace("^7", "");
-							TrimBuffer = TrimBuffer.Replace("^8", "");
-							TrimBuffer = TrimBuffer.Replace("^9", "");
-							TrimBuffer = TrimBuffer.Replace("^0", "");
+							// Facilitates the reading of the ServerResponse Array List Safely
+							ServerDetails GUIFiller = (ServerDetails)ServerResponse[x];
+				
+							// Assign the current Indexed Item to the Server ListView
+							if ( GUIFiller != null && GUIFiller.HostName != null)
+							{
+								// Filter out color code characters
+								string TrimBuffer = GUIFiller.HostName;
+								// Trimming happens before the colour codes are removed, so spaces
+								// uncovered by the removal remain. "^1Red^7Server" becomes
+								// "RedServer".
+								TrimBuffer = TrimBuffer.Trim();
+								TrimBuffer = TrimBuffer.Replace("^1", "");
+								TrimBuffer = TrimBuffer.Replace("^2", "");
+								TrimBuffer = TrimBuffer.Replace("^3", "");
+								TrimBuffer = TrimBuffer.Replace("^4", "");
+								TrimBuffer = TrimBuffer.Replace("^5", "");
+								TrimBuffer = TrimBuffer.Replace("^6", "");
+								TrimBuffer = TrimBuffer.Replace("^7", "");
+								TrimBuffer = TrimBuffer.Replace("^8", "");
+								TrimBuffer = TrimBuffer.Replace("^9", "");
+								TrimBuffer = TrimBuffer.Replace("^0", "");
 							
-							listviewitem = new ListViewItem(TrimBuffer);	
+								listviewitem = new ListViewItem(TrimBuffer);	
 							
-							if( GUIFiller.IPAddress != null)
-							{
-								this.listviewitem.SubItems.Add(GUIFiller.IPAddress);
-							}
-							else
-							{
-								this.listviewitem.SubItems.Add("0.0.0.0");
-							}
-							if( GUIFiller.Port != 0)
-							{
-								this.listviewitem.SubItems.Add(Convert.ToString(GUIFiller.Port));
-							}
-							else
-							{
-								this.listviewitem.SubItems.Add("0");
-							}
-							if( GUIFiller.Protocol != null)
-							{
-								this.listviewitem.SubItems.Add(GUIFiller.Protocol);
-							}
-							else
-							{
-								this.listviewitem.SubItems.Add("0");
-							}
-							if( GUIFiller.GameType != null)
-							{
-								this.listviewitem.SubItems.Add(GUIFiller.GameType);
-							}
-							else
-							{
-								this.listviewitem.SubItems.Add("0");
-							}
-							if( GUIFiller.Game != null)
-							{
-								this.listviewitem.SubItems.Add(GUIFiller.Game);
-							}
-							else
-							{
-								this.listviewitem.SubItems.Add("Unknown");
-							}
-							if( GUIFiller.MapName != null)
-							{
-								this.listviewitem.SubItems.Add(GUIFiller.MapName);
-							}
-							else
-							{
-								this.listviewitem.SubItems.Add("Unknown");
-							}
-							if( GUIFiller.Clients != null)
-							{
-								this.listviewitem.SubItems.Add(GUIFiller.Clients);
-							}
-							else
-							{
-								this.listviewitem.SubItems.Add("0");
-							}
-							if( GUIFiller.MaxClients != null)
-							{
-								this.listviewitem.SubItems.Add(GUIFiller.MaxClients);
-							}
-							else
-							{
-								this.listviewitem.SubItems.Add("0");
-							}
-							if( GUIFiller.Punkbuster != null)
-							{
-								this.listviewitem.SubItems.Add(GUIFiller.Punkbuster);
-							}
-							else
-							{
-								this.listviewitem.SubItems.Add("0");
-							}
-							if( GUIFiller.PureServer != null)
-							{
-								this.listviewitem.SubItems.Add(GUIFiller.PureServer);
-							}
-							else
-							{
-								this.listviewitem.SubItems.Add("0");
-							}							
-							// SPECIAL ITEM BECAUSE OF ENUM-TIME FORMATTING
-							if( GUIFiller.Ping != null)
-							{
-								// Keeps the first five characters of the trimmed ping text, so 78
-								// ms shows as "00.07".
-								this.listviewitem.SubItems.Add(GUIFiller.Ping.Substring(0,5));
-							}
-							else
-							{
-								this.listviewitem.SubItems.Add("0");
-							}
-							if( GUIFiller.MaxPing != null)
-							{
-								this.listviewitem.SubItems.Add(GUIFiller.MaxPing);
-							}
-							else
-							{
-								this.listviewitem.SubItems.Add("0");
-							}
-							// Fills the trailing empty-header column, so every row has one cell
-							// per column.
-							this.listviewitem.SubItems.Add("");
-							MainDisplay.Items.Add(listviewitem);
+								if( GUIFiller.IPAddress != null)
+								{
+									this.listviewitem.SubItems.Add(GUIFiller.IPAddress);
+								}
+								else
+								{
+									this.listviewitem.SubItems.Add("0.0.0.0");
+								}
+								if( GUIFiller.Port != 0)
+								{
+									this.listviewitem.SubItems.Add(Convert.ToString(GUIFiller.Port));
+								}
+								else
+								{
+									this.listviewitem.SubItems.Add("0");
+								}
+								if( GUIFiller.Protocol != null)
+								{
+									this.listviewitem.SubItems.Add(GUIFiller.Protocol);
+								}
+								else
+								{
+									this.listviewitem.SubItems.Add("0");
+								}
+								if( GUIFiller.GameType != null)
+								{
+									this.listviewitem.SubItems.Add(GUIFiller.GameType);
+								}
+								else
+								{
+									this.listviewitem.SubItems.Add("0");
+								}
+								if( GUIFiller.Game != null)
+								{
+									this.listviewitem.SubItems.Add(GUIFiller.Game);
+								}
+								else
+								{
+									this.listviewitem.SubItems.Add("Unknown");
+								}
+								if( GUIFiller.MapName != null)
+								{
+									this.listviewitem.SubItems.Add(GUIFiller.MapName);
+								}
+								else
+								{
+									this.listviewitem.SubItems.Add("Unknown");
+								}
+								if( GUIFiller.Clients != null)
+								{
+									this.listviewitem.SubItems.Add(GUIFiller.Clients);
+								}
+								else
+								{
+									this.listviewitem.SubItems.Add("0");
+								}
+								if( GUIFiller.MaxClients != null)
+								{
+									this.listviewitem.SubItems.Add(GUIFiller.MaxClients);
+								}
+								else
+								{
+									this.listviewitem.SubItems.Add("0");
+								}
+								if( GUIFiller.Punkbuster != null)
+								{
+									this.listviewitem.SubItems.Add(GUIFiller.Punkbuster);
+								}
+								else
+								{
+									this.listviewitem.SubItems.Add("0");
+								}
+								if( GUIFiller.PureServer != null)
+								{
+									this.listviewitem.SubItems.Add(GUIFiller.PureServer);
+								}
+								else
+								{
+									this.listviewitem.SubItems.Add("0");
+								}							
+								// SPECIAL ITEM BECAUSE OF ENUM-TIME FORMATTING
+								if( GUIFiller.Ping != null)
+								{
+									// Keeps the first five characters of the trimmed ping text, so 78
+									// ms shows as "00.07".
+									this.listviewitem.SubItems.Add(GUIFiller.Ping.Substring(0,5));
+								}
+								else
+								{
+									this.listviewitem.SubItems.Add("0");
+								}
+								if( GUIFiller.MaxPing != null)
+								{
+									this.listviewitem.SubItems.Add(GUIFiller.MaxPing);
+								}
+								else
+								{
+									this.listviewitem.SubItems.Add("0");
+								}
+								// Fills the trailing empty-header column, so every row has one cell
+								// per column.
+								this.listviewitem.SubItems.Add("");
+								MainDisplay.Items.Add(listviewitem);
+							}// End of IF not NULL
 						}// End of IF not NULL
-					}// End of IF not NULL
-				}// End of EnumVals For Statement
+					}// End of EnumVals For Statement
 						
-				MainDisplay.EndUpdate();
+					MainDisplay.EndUpdate();
 				
-				// Fix Column Sizes
-				if (MainDisplay.Items.Count > 0)
-				{
-					for (int y = 0; y < this.MainDisplay.Columns.Count; y++)
+					// Fix Column Sizes
+					if (MainDisplay.Items.Count > 0)
 					{
-						ColumnHeader ch = this.MainDisplay.Columns[y];
-						// Width -1 sizes a column to its longest item and -2 to its header. The
-						// content-sized columns are Hostname, IP Address, Port, Game, Map Name and
-						// Ping.
-						if (y == 0 || y == 1 || y == 2 || y == 5 || y == 6 || y == 11)
+						for (int y = 0; y < this.MainDisplay.Columns.Count; y++)
 						{
-							ch.Width = -1;
+							ColumnHeader ch = this.MainDisplay.Columns[y];
+							// Width -1 sizes a column to its longest item and -2 to its header. The
+							// content-sized columns are Hostname, IP Address, Port, Game, Map Name and
+							// Ping.
+							if (y == 0 || y == 1 || y == 2 || y == 5 || y == 6 || y == 11)
+							{
+								ch.Width = -1;
+							}
+							else
+							{
+								ch.Width = -2;
+							}
 						}
-						else
-						{
-							ch.Width = -2;
-						}
-					}
-				} // End of IF Items > 0
+					} // End of IF Items > 0
 
-				// Indicate we're done refreshing the display
-				DisplayRefreshInProgress = false;
+					// Indicate we're done refreshing the display
+					DisplayRefreshInProgress = false;
+				});
 
 			}
 		} // End of DisplayThreadFunction

@@ -106,18 +106,20 @@ public class ServerBrowseTests
 	}
 
 	[Fact]
-	public void ExitEndsTheProgram()
+	public void ExitEndsTheProgramDuringARefresh()
 	{
 		SB Form = new SB();
 		Button Exit = (Button)Field(Form, "ExitButton");
 		System.Windows.Forms.Timer Clicker = new System.Windows.Forms.Timer();
 		Clicker.Interval = 300;
-		// The first tick clicks Exit; a second one comes only if Exit left the form running
+		// The first tick clicks Refresh, waiting on a master that never answers, then Exit; a
+		// second one comes only if Exit left the form running
 		int Ticks = 0;
 		Clicker.Tick += delegate
 		{
 			if (++Ticks == 1)
 			{
+				((Button)Field(Form, "ServerList")).PerformClick();
 				Exit.PerformClick();
 			}
 			else
@@ -125,10 +127,31 @@ public class ServerBrowseTests
 				Form.Close();
 			}
 		};
-		Clicker.Start();
-		Application.Run(Form);
-		Clicker.Stop();
-		Assert.Equal(1, Ticks);
+		using (UdpClient Silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 27952)))
+		{
+			SB.MasterServerIP = "127.0.0.1";
+			SB.MasterServerPort = 27952;
+			SB.MasterServerQueryThreadTimeout = 1;
+			try
+			{
+				Clicker.Start();
+				Application.Run(Form);
+				Clicker.Stop();
+				Assert.Equal(1, Ticks);
+				// The refresh runs out with no window left: no message, and it ends
+				Assert.True(WaitFor(() => !SB.RefreshOperationInProgress, 5));
+				Assert.Empty(Application.OpenForms);
+			}
+			finally
+			{
+				SB.MasterServerQueryThreadTimeout = 5;
+				// A message left open by the refresh thread is closed on it, so that the refresh ends
+				foreach (Form Open in Application.OpenForms.Cast<Form>().ToList())
+				{
+					Open.Invoke(new MethodInvoker(Open.Close));
+				}
+			}
+		}
 	}
 
 	[Fact]
@@ -252,6 +275,10 @@ public class ServerBrowseTests
 			{
 				ListView List = (ListView)Field(Form, "MainDisplay");
 				Form.Show();
+				// The status and the list may change only on the form's own thread
+				int OffThread = 0;
+				Form.StatusLabel.TextChanged += delegate { OffThread += Form.InvokeRequired ? 1 : 0; };
+				List.Invalidated += delegate { OffThread += Form.InvokeRequired ? 1 : 0; };
 				Button Refresh = (Button)Field(Form, "ServerList");
 				Refresh.PerformClick();
 				// A second click during the refresh: the message, closed here
@@ -264,6 +291,7 @@ public class ServerBrowseTests
 				Assert.Equal(1, Errors);
 				Assert.True(WaitFor(() => !SB.RefreshOperationInProgress && List.Items.Count == 3, 20));
 				Assert.Equal("Ready", Form.StatusLabel.Text);
+				Assert.Equal(0, OffThread);
 
 				ListViewItem[] Rows = List.Items.Cast<ListViewItem>().OrderBy(i => i.SubItems[2].Text).ToArray();
 				Assert.Equal(new[] { "Red Arena", "duel corner", "Blue Team" }, Rows.Select(i => i.Text));

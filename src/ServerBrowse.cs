@@ -319,20 +319,20 @@ namespace ServerBrowse
 				string MasterQueryString = MasterServerIP;
 				long ServerIPToLong = IPAddressToLong(MasterQueryString);
 				int MasterQueryServerPort = MasterServerPort;
-				UdpClient TEnum = new UdpClient(MasterQueryClientPort);
-				MasterQueryThreadConnectionObject = TEnum;
+				UdpClient MasterQueryClient = new UdpClient(MasterQueryClientPort);
+				MasterQueryThreadConnectionObject = MasterQueryClient;
 				// Receive overwrites this endpoint with the actual sender, so its initial port
 				// does not filter which replies are accepted.
 				IPEndPoint remoteEPMSQ = new IPEndPoint(new IPAddress(ServerIPToLong), MasterQueryClientPort);
 				IPEndPoint serverEPMSQ = new IPEndPoint(new IPAddress(ServerIPToLong), MasterQueryServerPort);
 				byte[] queryServers = {255, 255, 255, 255, 103, 101, 116, 115, 101, 114, 118, 101, 114, 115, 32, 54, 56, 32, 102, 102, 97};
-				TEnum.Send(queryServers, queryServers.Length, serverEPMSQ);
+				MasterQueryClient.Send(queryServers, queryServers.Length, serverEPMSQ);
 			
 				bool Receive = true;
 
 				while ( Receive )
 				{
-					byte[] bufferServerResponse = TEnum.Receive(ref remoteEPMSQ);
+					byte[] bufferServerResponse = MasterQueryClient.Receive(ref remoteEPMSQ);
 					// A datagram longer than 808 bytes is taken as one of several, and the loop
 					// keeps receiving. One of 808 bytes or fewer is taken as the last: it closes
 					// the socket and marks success. Both branches parse entries the same way.
@@ -350,7 +350,7 @@ namespace ServerBrowse
 						// runs out.
 						if (ConvertedCharArraytoString != "ÿÿÿÿgetserversResponse")
 						{
-							TEnum.Close();
+							MasterQueryClient.Close();
 							break;
 						}
 						// Entries start at offset 22 and take seven bytes each. Byte k is skipped
@@ -378,7 +378,7 @@ namespace ServerBrowse
 						}
 						if (ConvertedCharArraytoString != "ÿÿÿÿgetserversResponse")
 						{
-							TEnum.Close();
+							MasterQueryClient.Close();
 							break;
 						}
 						for(int k = 22; k < bufferServerResponse.Length - 4 && k + 6 < bufferServerResponse.Length; k = k + 7)
@@ -393,7 +393,7 @@ namespace ServerBrowse
 							MasterServerResponse.Add(Server);
 						}
 						// Closes the Feck if it's NOT 808 bytes long
-						TEnum.Close();
+						MasterQueryClient.Close();
 						Receive = false;
 						MasterServerQuerySuccess = true;
 					}

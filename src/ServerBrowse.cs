@@ -865,7 +865,7 @@ namespace ServerBrowse
 				});
 			}
 
-			// Begin the ServerEnum process (New Thread per-Server, up to ServEnumMaxThreads)
+			// Begin the ServerEnum process (New Thread per-Server, up to ServerEnumMaxThreads)
 			int Counter = 0;
 			// The index is also bounded by the 10000-slot arrays, so master entries past the
 			// 10000th are never queried.
@@ -907,9 +907,9 @@ namespace ServerBrowse
 							if (q.IsAlive)
 							{
 								// Check for the current time
-								DateTime Empyrean = DateTime.UtcNow;
+								DateTime CurrentTime = DateTime.UtcNow;
 								// And check to see if current time is X seconds after the start time
-								if (ServerEnumThreadStartTimes[n].Ticks < (Empyrean.Ticks - ServerEnumQueryThreadTimeout * TimeSpan.TicksPerSecond) && ServerEnumConnectionObjects[n] != null && q.IsAlive) // 5, 10 and 20 seconds
+								if (ServerEnumThreadStartTimes[n].Ticks < (CurrentTime.Ticks - ServerEnumQueryThreadTimeout * TimeSpan.TicksPerSecond) && ServerEnumConnectionObjects[n] != null && q.IsAlive) // 5, 10 and 20 seconds
 								{
 									// Kill thread
 									ThreadToldToDie[n] = true;
@@ -947,8 +947,8 @@ namespace ServerBrowse
 						if (q.IsAlive)
 						{
 							LastThreadIsAlive = true;
-							DateTime Empyrean = DateTime.UtcNow;
-							if (ServerEnumThreadStartTimes[m].Ticks < (Empyrean.Ticks - ServerEnumQueryThreadTimeout * TimeSpan.TicksPerSecond) && ServerEnumConnectionObjects[m] != null && q.IsAlive)
+							DateTime CurrentTime = DateTime.UtcNow;
+							if (ServerEnumThreadStartTimes[m].Ticks < (CurrentTime.Ticks - ServerEnumQueryThreadTimeout * TimeSpan.TicksPerSecond) && ServerEnumConnectionObjects[m] != null && q.IsAlive)
 							{
 								ThreadToldToDie[m] = true;
 								ServerEnumConnectionObjects[m].Close();

@@ -316,15 +316,13 @@ namespace ServerBrowse
 				// below, and RefreshServerList reports failure after
 				// MasterServerQueryThreadTimeout seconds.
 				int MasterQueryClientPort = 27960;
-				string MasterQueryString = MasterServerIP;
-				long ServerIPToLong = IPAddressToLong(MasterQueryString);
-				int MasterQueryServerPort = MasterServerPort;
+				long ServerIPToLong = IPAddressToLong(MasterServerIP);
 				UdpClient MasterQueryClient = new UdpClient(MasterQueryClientPort);
 				MasterQueryThreadConnectionObject = MasterQueryClient;
 				// Receive overwrites this endpoint with the actual sender, so its initial port
 				// does not filter which replies are accepted.
 				IPEndPoint remoteEPMSQ = new IPEndPoint(new IPAddress(ServerIPToLong), MasterQueryClientPort);
-				IPEndPoint serverEPMSQ = new IPEndPoint(new IPAddress(ServerIPToLong), MasterQueryServerPort);
+				IPEndPoint serverEPMSQ = new IPEndPoint(new IPAddress(ServerIPToLong), MasterServerPort);
 				byte[] queryServers = {255, 255, 255, 255, 103, 101, 116, 115, 101, 114, 118, 101, 114, 115, 32, 54, 56, 32, 102, 102, 97};
 				MasterQueryClient.Send(queryServers, queryServers.Length, serverEPMSQ);
 			
@@ -582,9 +580,7 @@ namespace ServerBrowse
 					// Each thread binds its own local port, 28000 plus its index in the master
 					// list. With at most 10000 indexes, the ports run from 28000 to 37999.
 					int SEnumClientPort = 28000 + ThreadID;
-					string ServerEnumString = LocalServerItem.IPAddress;
-					long ServerIPToLong = IPAddressToLong(ServerEnumString);
-					int ServerEnumServerPort = LocalServerItem.Port;
+					long ServerIPToLong = IPAddressToLong(LocalServerItem.IPAddress);
 
 					//Query Attempt
 					UdpClient InfoClient = new UdpClient(SEnumClientPort);
@@ -593,7 +589,7 @@ namespace ServerBrowse
 					// Receive replaces this endpoint with the sender's address, so the local port
 					// given here does not restrict which replies are accepted.
 					IPEndPoint ServerClientSEnum = new IPEndPoint(new IPAddress(ServerIPToLong), SEnumClientPort);
-					IPEndPoint ServerServerSEnum = new IPEndPoint(new IPAddress(ServerIPToLong), ServerEnumServerPort);
+					IPEndPoint ServerServerSEnum = new IPEndPoint(new IPAddress(ServerIPToLong), LocalServerItem.Port);
 				
 					byte[] InfoQuery = {255, 255, 255, 255, 103, 101, 116, 105, 110, 102, 111, 32, 120, 120, 120};
 
